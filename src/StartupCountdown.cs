@@ -65,8 +65,9 @@ internal sealed class Hotkey:NativeWindow,IDisposable
     public Hotkey(Action action)
     {
         // The modifiers 0x2|0x1 are Ctrl and Alt, giving Ctrl+Alt+Q under hotkey id 1, the same id
-        // used to unregister.
-        stop=action;CreateHandle(new CreateParams());RegisterHotKey(Handle,1,0x2|0x1,(uint)Keys.Q);
+        // used to unregister. The empty caption is there because Mono measures the caption as text
+        // and throws on null.
+        stop=action;CreateHandle(new CreateParams{Caption=""});RegisterHotKey(Handle,1,0x2|0x1,(uint)Keys.Q);
     }
     /// <summary>
     /// 0x312 is WM_HOTKEY; the handle registers only id 1.
