@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 public class PlayerTests
@@ -40,6 +42,22 @@ public class PlayerTests
             Program.SignalStop();
             Assert.True(stop.WaitOne(0));
         }
+    }
+
+    [Fact]
+    public void RemoveWaitsWhileTheInstalledExeCannotBeDeleted()
+    {
+        // A folder in its place makes deleting it fail with access denied, as a running exe does on Windows.
+        Directory.CreateDirectory(Program.Installed);
+        var exited = new Thread(() => { Thread.Sleep(1000); Directory.Delete(Program.Installed); });
+        exited.Start();
+        var closer = new System.Windows.Forms.Timer { Interval = 100 };
+        closer.Tick += (s, e) => { foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.Text == "ObvoTra").ToList()) box.Close(); };
+        closer.Start();
+        Program.Remove();
+        closer.Dispose();
+        exited.Join();
+        Assert.False(File.Exists(Program.Installed) || Directory.Exists(Program.Installed));
     }
 
     [Fact]
