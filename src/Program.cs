@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Management;
 using System.Net;
 using System.Runtime.InteropServices;
@@ -61,7 +62,7 @@ internal static class Program {
  /// The search is narrowed to chrome.exe by WMI, then filtered by command line to processes using
  /// this player's profile.
  /// </summary>
- internal static int[] BrowserPids(){using(var s=new ManagementObjectSearcher("SELECT ProcessId, CommandLine FROM Win32_Process WHERE Name='chrome.exe'"))using(var result=s.Get())return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(System.Linq.Enumerable.Cast<ManagementObject>(result),r=>IsOwned(r["CommandLine"] as string)),r=>Convert.ToInt32(r["ProcessId"])));}
+ internal static int[] BrowserPids(){using(var s=new ManagementObjectSearcher("SELECT ProcessId, CommandLine FROM Win32_Process WHERE Name='chrome.exe'"))using(var result=s.Get())return result.Cast<ManagementObject>().Where(r=>IsOwned(r["CommandLine"] as string)).Select(r=>Convert.ToInt32(r["ProcessId"])).ToArray();}
  /// <summary>
  /// GetProcessById throws ArgumentException when the process has already exited between the WMI
  /// query and this call. The browser gets 3 seconds to close its window before it is killed.
