@@ -1,7 +1,5 @@
-using Microsoft.Win32;
 using System;
 using System.Diagnostics;
-using System.Management;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -54,7 +52,7 @@ internal sealed class Runner : ApplicationContext
     readonly Hotkey hotkey;
     readonly object browserLock = new object();
     readonly PlayerHealth health = new PlayerHealth();
-    readonly System.Diagnostics.Stopwatch uptime = System.Diagnostics.Stopwatch.StartNew();
+    readonly Stopwatch uptime = Stopwatch.StartNew();
     bool restartRequested;
     StartupCountdown countdown;
     bool ready;
@@ -98,7 +96,7 @@ internal sealed class Runner : ApplicationContext
     async void Tick(object sender, EventArgs args){
         if(stop.WaitOne(0)){ExitThread();return;}
         if(busy||ending||!ready)return;
-        busy=true;try{Action action=CheckPlayer;await Task.Run(action);}catch(Exception e){Program.Log("Watchdog: "+e.GetType().Name);}finally{busy=false;}
+        busy=true;try{await Task.Run(CheckPlayer);}catch(Exception e){Program.Log("Watchdog: "+e.GetType().Name);}finally{busy=false;}
     }
     protected override void ExitThreadCore(){
         // The ending flag makes shutdown run once even though the hotkey, tray, stop event and
